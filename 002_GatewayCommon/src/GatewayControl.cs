@@ -526,7 +526,7 @@ namespace GatewayCommon
             if (!String.IsNullOrEmpty(parameter))
                 newCommand.parameter = parameter;
             newCommand.receiveDate = DateTime.Now;
-            queueReceive.Enqueue(newCommand);
+            lock (queueReceive) queueReceive.Enqueue(newCommand);
 
             if (this.CommandReceive != null)
                 this.CommandReceive(newCommand.command, newCommand.answer,newCommand.parameter, newCommand.receiveDate);
@@ -742,6 +742,7 @@ namespace GatewayCommon
             int tryFind = 10;
             do
             {
+                lock (queueReceive)
                 if (queueReceive.Count > 0)
                     for (int i = 0; i < queueReceive.Count; i++)
                     {
@@ -772,6 +773,7 @@ namespace GatewayCommon
         /// <returns>true/false - odpověď byla přijata/nebyla přijata.</returns>
         private bool IsAnswerReceived(string command)
         {
+            lock (queueReceive)
             if(queueReceive.Count > 0)
                 for (int i=0; i < queueReceive.Count; i++)
                 {
@@ -796,6 +798,7 @@ namespace GatewayCommon
             int tryFind = 10;
             do
             {
+                lock (queueReceive)
                 if (queueReceive.Count > 0)
                     for (int i = 0; i < queueReceive.Count; i++)
                     {
@@ -810,10 +813,10 @@ namespace GatewayCommon
                                     {
                                         if (c == tempCommand.answer.ToUpper()) return FindCommandEnum.SuccessCommand;
                                     }
+                                    return FindCommandEnum.ErrorCommand;
                                 }
                             }
                             queueReceive.Enqueue(tempCommand);
-                            return FindCommandEnum.ErrorCommand;
                         }
                     }
                 tryFind--;
@@ -830,6 +833,7 @@ namespace GatewayCommon
             int tryFind = 1;
             do
             {
+                lock (queueReceive)
                 if (queueReceive.Count > 0)
                     for (int i = 0; i < queueReceive.Count; i++)
                     {
