@@ -22,6 +22,7 @@ namespace GatewayAPI
         private int maxClients = 24;
         private bool isAlive = false;
         private ServiceHost host;
+        private ServerControl control;
         private string pin;
 
         /// <summary>
@@ -109,9 +110,10 @@ namespace GatewayAPI
         {
             try
             {
-                // Passing the type lets WCF create the ServerControl. The contract's
-                // single-instance behaviour means all sessions share that one object.
-                host = new ServiceHost(typeof(ServerControl));
+                // The ServerControl is made here, so that it has the pin before it opens the modem,
+                // and handed to the host as the single instance that all sessions share.
+                control = pin == null ? new ServerControl() : new ServerControl("COM11", pin);
+                host = new ServiceHost(control);
                 host.AddServiceEndpoint(typeof(IServerMethods), new NetTcpBinding(), "net.tcp://" + ipAddress + ":" + port + "/GatewayCommunication");
                 ServiceThrottlingBehavior _throttle = new ServiceThrottlingBehavior();
                 // maxClients caps both concurrent sessions and concurrent calls. With the default
@@ -145,6 +147,8 @@ namespace GatewayAPI
             // rather than waited on.
             host.Abort();
             host.Close();
+            // The host does not dispose the instance it was given, and its modem link would run on.
+            control.Dispose();
         }
     }
 
