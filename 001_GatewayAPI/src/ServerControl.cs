@@ -91,8 +91,8 @@ namespace GatewayAPI
         /// </summary>
         public ServerControl()
         {
-            // When ServiceHost is given only the type, WCF builds the single instance itself using
-            // this parameterless constructor. That means the default serial port and pin apply.
+            // GatewayServerAPI made without a pin uses this parameterless constructor, so the
+            // default serial port and pin apply.
             Open();
         }
 
@@ -303,7 +303,7 @@ namespace GatewayAPI
         void cc_IncommingMessage(string phoneNumber, string message, DateTime incommingDate)
         {
             if (IncommingMessage != null)
-                IncommingMessage(phoneNumber, message, incommingDate);
+                IncommingMessage(message, phoneNumber, incommingDate);
             // Each client receives the message in the IServerCallbacks parameter order, message
             // then phone.
             foreach (IServerCallbacks callback in callbacks.Values)
