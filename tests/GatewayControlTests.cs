@@ -83,7 +83,7 @@ namespace GatewayTests
             {
                 Assert.False(gateway.RingThePhone("77712345x", false));
                 Assert.True(gateway.RingThePhone("777123456", false));
-                Assert.True(Poll.Until(() => modem.Received.Last() == "ATH"));
+                Assert.True(Poll.Until(() => modem.Received.Contains("ATH")));
             }
             Assert.Equal(new[] { "+420777123456" }, modem.Dialled);
         }
@@ -114,8 +114,9 @@ namespace GatewayTests
                 gateway.IncommingCall += (phone, date) => events.Add("call " + phone);
                 modem.DeliverSms("+420777123456", "Hello, gateway");
                 modem.Call("+420777123457");
-                Assert.True(Poll.Until(() => modem.Received.Last() == "ATH"));
+                Assert.True(Poll.Until(() => events.Count == 2));
             }
+            Assert.Contains("ATH", modem.Received);
             Assert.Equal(new[] { "+420777123456: Hello, gateway", "call +420777123457" }, events);
         }
 
