@@ -47,8 +47,8 @@ namespace System.IO.Ports
         {
             if (IsOpen)
                 throw new InvalidOperationException("The port is already open.");
-            modem = GsmModem.Connect(PortName, this);
             replies = new BlockingCollection<string>();
+            modem = GsmModem.Connect(PortName, this);
             Thread events = new Thread(RaiseDataReceived);
             events.IsBackground = true;
             events.Start(replies);
