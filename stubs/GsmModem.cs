@@ -2,7 +2,7 @@
 // only off Windows (see README.md): no modem is attached on these machines. A SerialPort stand-in
 // that opens its port name talks to it. Echo is on, a command line ends at CR or LF, and replies are
 // framed "\r\n...\r\n" as a modem frames them. It keeps what it received, sent and dialled, and on
-// request delivers an incoming SMS, an incoming call or NORMAL POWER DOWN.
+// request delivers an incoming SMS, an incoming call, NORMAL POWER DOWN or any other text.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -44,7 +44,7 @@ namespace Stubs
         /// </summary>
         public string Pin { get; set; }
         /// <summary>
-        /// The rssi of +CSQ.
+        /// The rssi of +CSQ; 99 (not known) means no network, and an SMS then fails.
         /// </summary>
         public int SignalQuality { get; set; }
         /// <summary>
@@ -132,9 +132,14 @@ namespace Stubs
                     if (smsNumber != null && c == (char)26)
                     {
                         string message = line.Trim('\r', '\n');
-                        outbox.Add(new KeyValuePair<string, string>(smsNumber, message));
+                        if (SignalQuality == 99)
+                            Reply(message + "\r\r\n+CMS ERROR: 331\r\n");
+                        else
+                        {
+                            outbox.Add(new KeyValuePair<string, string>(smsNumber, message));
+                            Reply(message + "\r\r\n+CMGS: " + outbox.Count + "\r\n" + Ok);
+                        }
                         smsNumber = null;
-                        Reply(message + "\r\r\n+CMGS: " + outbox.Count + "\r\n" + Ok);
                         line = string.Empty;
                     }
                     else if (smsNumber == null && (c == '\r' || c == '\n'))
@@ -201,7 +206,10 @@ namespace Stubs
             return "\r\nERROR\r\n";
         }
 
-        private void Unsolicited(string text)
+        /// <summary>
+        /// Sends text that no command asked for, as one read of the port.
+        /// </summary>
+        public void Unsolicited(string text)
         {
             lock (this)
                 Reply(text);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.ServiceModel;
 using GatewayAPI;
 using Stubs;
 using Xunit;
@@ -84,8 +85,13 @@ namespace GatewayTests
             try
             {
                 using (new GatewayServerAPI())
+                using (DuplexChannelFactory<IServerMethods> gone = new DuplexChannelFactory<IServerMethods>(new GatewayClientCallbackAPI(),
+                    new NetTcpBinding(), new EndpointAddress("net.tcp://localhost:9080/GatewayCommunication")))
                 using (GatewayClientAPI gatewayClient = new GatewayClientAPI())
                 {
+                    // A client that went away without unsubscribing must not keep the others from being told.
+                    gone.CreateChannel().SubscribeCallback(Guid.NewGuid());
+                    gone.Abort();
                     gatewayClient.NewMessage += (text, phone, time) => client.Add(phone + ": " + text);
                     gatewayClient.NewCall += (phone, time) => client.Add("call " + phone);
                     Assert.True(gatewayClient.Test());
@@ -102,6 +108,20 @@ namespace GatewayTests
             }
             Assert.Equal(new[] { "+420777123456: Hello", "call +420777123457" }, client);
             Assert.Equal(client, server);
+        }
+
+        [Fact]
+        public void ClientIsClosedWithoutErrorAfterTheServerHasGone()
+        {
+            GsmModem modem = new GsmModem("COM11");
+            GatewayClientAPI client;
+            using (new GatewayServerAPI())
+            {
+                client = new GatewayClientAPI();
+                Assert.True(client.Test());
+            }
+            client.Dispose();
+            Assert.False(client.IsConnected);
         }
 
         [Fact]

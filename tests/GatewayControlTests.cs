@@ -1,3 +1,4 @@
+extern alias common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,6 +42,19 @@ namespace GatewayTests
         }
 
         [Fact]
+        public void OpenTakesAnOpenPortAndIsDeadWithoutModem()
+        {
+            GsmModem modem = new GsmModem("COM10");
+            common::System.IO.Ports.SerialPort port = new common::System.IO.Ports.SerialPort();
+            port.PortName = "COM10";
+            port.Open();
+            using (GatewayControl gateway = new GatewayControl(port))
+                Assert.True(gateway.TestCommunication());
+            using (GatewayControl gateway = new GatewayControl("COM12"))
+                Assert.False(gateway.IsAlive);
+        }
+
+        [Fact]
         public void AnswersTestIdentitySignalBatteryAndPower()
         {
             GsmModem modem = new GsmModem("COM2");
@@ -70,6 +84,8 @@ namespace GatewayTests
                 Assert.Same(sending, await Task.WhenAny(sending, Task.Delay(30000)));
                 Assert.True(await sending);
                 Assert.True(Poll.Until(() => modem.Outbox.Length == 4));
+                modem.SignalQuality = 99;
+                Assert.False(gateway.SendSMS("777123456", "No network", true));
             }
             Assert.Equal(new[] { "+420777123456", "+420777123456", "+420777123456", "+420777123457" }, modem.Outbox.Select(sms => sms.Key));
             Assert.Equal(new[] { text.Substring(0, 160), text.Substring(160, 160), text.Substring(320), "Second" }, modem.Outbox.Select(sms => sms.Value));
@@ -115,9 +131,15 @@ namespace GatewayTests
                 modem.DeliverSms("+420777123456", "Hello, gateway");
                 modem.Call("+420777123457");
                 Assert.True(Poll.Until(() => events.Count == 2));
+                // A notification split across two reads of the port.
+                modem.Unsolicited("\r\n+CMT: \"+420777123458\",,\"26/12/14,06:00:00+00\"\r\nSplit ");
+                modem.Unsolicited("message\r\n");
+                modem.Unsolicited("\r\nRING\r\n\r\n+CL");
+                modem.Unsolicited("IP: \"+420777123459\",145,\"\",,\"\",0\r\n");
+                Assert.True(Poll.Until(() => events.Count == 4));
             }
             Assert.Contains("ATH", modem.Received);
-            Assert.Equal(new[] { "+420777123456: Hello, gateway", "call +420777123457" }, events);
+            Assert.Equal(new[] { "+420777123456: Hello, gateway", "call +420777123457", "+420777123458: Split message", "call +420777123459" }, events);
         }
 
         [Fact]

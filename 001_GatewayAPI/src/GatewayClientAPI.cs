@@ -105,6 +105,8 @@ namespace GatewayAPI
         /// </summary>
         public void Open()
         {
+            // An open connection is closed first, so that a second Open does not leave it behind.
+            Close();
             callback = new GatewayClientCallbackAPI();
             callback.NewCall += new GatewayCallHandler(callback_NewCall);
             callback.NewMessage += new GatewayMessageHandler(callback_NewMessage);
@@ -138,10 +140,13 @@ namespace GatewayAPI
             {
                 isConnected = false;
                 // Unsubscribe goes out over the channel, so it has to come before the factory is
-                // aborted and closed. This keeps the server's online client count in step.
-                server.UnsubscribeCallback(clientGuid);
-                cf.Abort();
-                cf.Close();
+                // aborted and closed. This keeps the server's online client count in step. A channel
+                // that never opened or has failed cannot send it, and the factory is closed anyway.
+                try { server.UnsubscribeCallback(clientGuid); }
+                catch (Exception) { }
+                // Mono's Abort can throw on a connection that the server has dropped.
+                try { cf.Abort(); cf.Close(); }
+                catch (Exception) { }
                 this.cf = null;
             }
         }
@@ -366,14 +371,12 @@ namespace GatewayAPI
         /// </summary>
         private void callback_NewMessage(string message, string phone, DateTime incommingTime)
         {
-            if (NewMessage != null)
-                this.NewMessage(message, phone, incommingTime);
+            this.NewMessage?.Invoke(message, phone, incommingTime);
         }
 
         private void callback_NewCall(string phone, DateTime incommingTime)
         {
-            if (NewCall != null)
-                this.NewCall(phone, incommingTime);
+            this.NewCall?.Invoke(phone, incommingTime);
         }
     }
 }

@@ -100,6 +100,7 @@ namespace GatewayAPI
         public void Dispose()
         {
             Close();
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>

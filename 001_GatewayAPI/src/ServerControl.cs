@@ -119,6 +119,7 @@ namespace GatewayAPI
         public void Dispose()
         {
             Close();
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -148,9 +149,9 @@ namespace GatewayAPI
             isAlive = false;
             if (StatusChange != null)
                 StatusChange(isAlive);
-            // The device is disposed only while it reports alive, so closing twice through Dispose
-            // and then the finalizer does not dispose it again.
-            if (cc.IsAlive)
+            // The device is disposed only while it reports alive, so closing twice does not dispose
+            // it again; cc is null when the GatewayControl constructor threw.
+            if (cc != null && cc.IsAlive)
                 cc.Dispose();
         }
 
@@ -171,7 +172,9 @@ namespace GatewayAPI
         {
             IServerCallbacks tmp;
             // A repeated subscribe with a guid that is already registered is ignored. It does not
-            // replace the channel or count the client twice.
+            // replace the channel or count the client twice. Clients call in on several threads at
+            // once, so every use of the shared dictionary and the counter holds its lock.
+            lock (callbacks)
             if (!callbacks.TryGetValue(clientGuid, out tmp))
             {
                 // OperationContext.Current is the calling client's context, so this captures that
@@ -192,6 +195,7 @@ namespace GatewayAPI
             IServerCallbacks tmp;
             // Unsubscribing an unknown guid is a no-op, so onlineClients never drops for a client
             // that was not counted.
+            lock (callbacks)
             if (callbacks.TryGetValue(clientGuid, out tmp))
             {
                 callbacks.Remove(clientGuid);
@@ -293,10 +297,13 @@ namespace GatewayAPI
             if (IncommingCall != null)
                 IncommingCall(phoneNumber, incommingDate);
             // Each call notification is one-way, so the server sends it to every subscribed client
-            // and does not wait for them to handle it.
-            foreach (IServerCallbacks callback in callbacks.Values)
+            // and does not wait for them to handle it. A client whose channel fails has gone away
+            // without unsubscribing, so it is unsubscribed and the others are still told.
+            lock (callbacks)
+            foreach (KeyValuePair<Guid, IServerCallbacks> callback in callbacks.ToArray())
             {
-                callback.IncommingCall(phoneNumber, incommingDate);
+                try { callback.Value.IncommingCall(phoneNumber, incommingDate); }
+                catch (Exception) { UnsubscribeCallback(callback.Key); }
             }
         }
 
@@ -306,9 +313,11 @@ namespace GatewayAPI
                 IncommingMessage(message, phoneNumber, incommingDate);
             // Each client receives the message in the IServerCallbacks parameter order, message
             // then phone.
-            foreach (IServerCallbacks callback in callbacks.Values)
+            lock (callbacks)
+            foreach (KeyValuePair<Guid, IServerCallbacks> callback in callbacks.ToArray())
             {
-                callback.IncommingMessage(message, phoneNumber, incommingDate);
+                try { callback.Value.IncommingMessage(message, phoneNumber, incommingDate); }
+                catch (Exception) { UnsubscribeCallback(callback.Key); }
             }
         }
 

@@ -75,15 +75,16 @@ namespace GatewayCommon
         /// </summary>
         public void Open()
         {
-            if (!this.port.IsOpen)
+            // A port that the caller has already opened is taken as it is.
+            if (!this.IsAlive)
             {
                 try
                 {
                     // Если порт не открыт - открываем
-                    port.Open();
+                    if (!this.port.IsOpen) port.Open();
                     // Создаем обработчик событи - получение байтика из порта
                     port.DataReceived += new SerialDataReceivedEventHandler(ReadData);
-                    // IsAlive becomes true only when the port actually opened. If the open fails,
+                    // IsAlive becomes true only when the port is open. If the open fails,
                     // Error is raised instead and the constructor does not throw, so callers must
                     // check IsAlive. A handler attached after construction never sees a failure
                     // from the constructor's own Open.

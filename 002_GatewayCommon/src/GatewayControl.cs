@@ -208,8 +208,7 @@ namespace GatewayCommon
         }
 
         /// <summary>
-        /// The finalizer calls Close, which raises StatusChange and uses device, so it runs on the
-        /// finalizer thread even after Dispose has already closed everything.
+        /// The finalizer calls Close for an instance that was not disposed; Dispose suppresses it.
         /// </summary>
         ~GatewayControl()
         {
@@ -223,6 +222,7 @@ namespace GatewayCommon
         public void Dispose()
         {
             this.Close();
+            GC.SuppressFinalize(this);
         }
         /// <summary>
         /// Metoda pro zahájení komunikace s modemem.
@@ -233,6 +233,8 @@ namespace GatewayCommon
             this.queueSending = new Queue<SendingCommand>();
             
             this.commandService = new Thread(new ThreadStart(this.CommandService));
+            // A background thread does not keep the process running when the instance is dropped.
+            this.commandService.IsBackground = true;
             this.commandService.Start();
 
             this.device.CommandReceived     += new DeviceControl.DeviceEventHandler(this.ReceivedData);
@@ -257,9 +259,6 @@ namespace GatewayCommon
                 else
                     this.isAlive = false;
             }
-            // isAlive is set to true on every path here, including when the device is not alive or
-            // the AT test failed, so SendCommand keeps accepting commands after Open.
-            this.isAlive = true;
         }
         /// <summary>
         /// Metoda pro zakočení komunikace s modemem.
@@ -278,7 +277,10 @@ namespace GatewayCommon
         /// </summary>
         private void ReceivedData(string  incommingData)
         {
-            string data = incommingData;
+            // Text held back from a previous chunk is prepended first, so a notification split
+            // across two reads is rewritten below once it is complete.
+            string data = receiveDataTemp + incommingData;
+            receiveDataTemp = string.Empty;
             data = data.Replace("\0", String.Empty);
             // RING lines are dropped because the call is reported through the +CLIP line that
             // follows; keeping them would produce a record with no number.
@@ -288,10 +290,6 @@ namespace GatewayCommon
             // their first field instead of by the modem's own prefix.
             data = data.Replace("\r\n+CLIP: ", "NEWCALL\r\r\n");
             data = data.Replace("\r\n+CMT: ", "NEWSMS\r\r\n");
-            // Text held back from a previous chunk is prepended here, after the replacements, so a
-            // notification split across two reads is only rewritten once it is complete.
-            data = receiveDataTemp + data;
-            receiveDataTemp = string.Empty;
           
             if (!String.IsNullOrEmpty(data))
             {
@@ -303,7 +301,7 @@ namespace GatewayCommon
                 {
                     data = data.Replace("\r\n", "\r\r\n");
                     data = data.Replace("\r\r\r\n", "\r\r\n");
-                    data = data.Remove(data.Length - 2, 1);
+                    if (data.EndsWith("\r\r\n")) data = data.Remove(data.Length - 2, 1);
                 }
                 data = data.Replace("\r\n\r\n", "\r\r\n");
                 // A chunk is parsed only when it ends in a newline or in the "> " prompt that
@@ -393,10 +391,11 @@ namespace GatewayCommon
                 {
                     if (device.IsAlive)
                     {
-                        SendingCommand command = queueSending.Dequeue();
+                        SendingCommand command;
+                        lock (queueSending) command = queueSending.Dequeue();
                         // A command that the device fails to send is put back at the end of the
                         // queue, so it may be sent after commands queued later than it.
-                        if (!device.SendData(command.command)) queueSending.Enqueue(command);
+                        if (!device.SendData(command.command)) lock (queueSending) queueSending.Enqueue(command);
                          else { if (CommandSend != null)  CommandSend(command.command, command.sendingDate); }
                     }
                 }
@@ -430,7 +429,7 @@ namespace GatewayCommon
                 newcommand.command = command;
                 newcommand.command = newcommand.command + endChar;
                 newcommand.sendingDate = DateTime.Now;
-                queueSending.Enqueue(newcommand);
+                lock (queueSending) queueSending.Enqueue(newcommand);
                 if (this.CommandSend != null)
                     this.CommandSend(newcommand.command, newcommand.sendingDate);
                 return true;
@@ -461,7 +460,7 @@ namespace GatewayCommon
                 newcommand.command = command;
                 newcommand.command = newcommand.command + endChar;
                 newcommand.sendingDate = DateTime.Now;
-                queueSending.Enqueue(newcommand);
+                lock (queueSending) queueSending.Enqueue(newcommand);
                 if (this.CommandSend != null)
                     this.CommandSend(newcommand.command, newcommand.sendingDate);
                 // With a null answer list the method returns as soon as the command is queued,
@@ -548,8 +547,8 @@ namespace GatewayCommon
                 phoneNumber = "+420" + phoneNumber;
             if (phoneNumber.Length == 12)
                 phoneNumber = "+" + phoneNumber;
-            // The approve branch sends exactly the same commands as the other branch, and the
-            // method always returns true, so approve does not change the result.
+            // With approve each part must be answered OK, else false is returned; without it the
+            // method returns true once every part has been handed to the modem.
             if (approve)
             {
                 double i = 0;
@@ -566,13 +565,13 @@ namespace GatewayCommon
                         do { } while (!this.IsAnswerReceived(">"));
                         // The part is terminated by a newline and Ctrl+Z (character 26), which
                         // tells the modem to send the message text typed after the prompt.
-                        this.SendCommand(smsMessage.Substring(int.Parse(i.ToString()) * 160, 160), "\n" + ((char)26).ToString());
+                        if (!this.SendCommand(smsMessage.Substring(int.Parse(i.ToString()) * 160, 160), "\n" + ((char)26).ToString(), new string[1] { "OK" })) return false;
                     }
                     else
                     {
                         this.SendCommand("AT+CMGS=\"" + phoneNumber + "\"", string.Empty);
                         do { } while (!this.IsAnswerReceived(">"));
-                        this.SendCommand(smsMessage.Substring(int.Parse(i.ToString()) * 160, smsMessage.Length - int.Parse(i.ToString()) * 160), "\n" + ((char)26).ToString());
+                        if (!this.SendCommand(smsMessage.Substring(int.Parse(i.ToString()) * 160, smsMessage.Length - int.Parse(i.ToString()) * 160), "\n" + ((char)26).ToString(), new string[1] { "OK" })) return false;
                     }
                     i++;
                 } while (i < Convert.ToDouble(smsMessage.Length) / 160);
