@@ -18,12 +18,12 @@ namespace GatewayCommon
         /// <summary>
         /// Создает и открывает последовательный порт с заданным именем
         /// </summary>
-        /// <param name="portNumber"></param>
-        public DeviceControl(string portNumber)
+        /// <param name="portName"></param>
+        public DeviceControl(string portName)
         {
             // Инициируем последовательный порт для работы с устройством
             port = new SerialPort();
-            port.PortName = portNumber;
+            port.PortName = portName;
             // Установка параметров для последоватеьльного порта
             port.BaudRate = 115200;
             port.Parity = Parity.None;

@@ -351,7 +351,7 @@ namespace GatewayCommon
                                             // queued; this loop runs on the thread that delivers
                                             // serial data, so no further data is parsed while it
                                             // waits.
-                                            while (!this.SendCommand("AT+CPIN=\"" + pin.ToString() + "\""))
+                                            while (!this.SendCommand("AT+CPIN=\"" + pin + "\""))
                                                 System.Threading.Thread.Sleep(200);
                                         }
                                     }
@@ -382,7 +382,7 @@ namespace GatewayCommon
         /// </summary>
         private void CommandService()
         {
-            int waitFiveTime = 0;
+            int waitTime = 0;
             int time = 200;
             int maxQueueCount = 5;
             while (true)
@@ -402,9 +402,9 @@ namespace GatewayCommon
                 // The pause shrinks as the queue grows: with 200 ms and a limit of 5, an empty
                 // queue waits 200 ms, three queued commands wait 200 - 3*40 = 80 ms, and five or
                 // more do not wait at all.
-                if (queueSending.Count < maxQueueCount) waitFiveTime = time - (queueSending.Count * (time / maxQueueCount));
-                else waitFiveTime = 0;
-                System.Threading.Thread.Sleep(waitFiveTime);
+                if (queueSending.Count < maxQueueCount) waitTime = time - (queueSending.Count * (time / maxQueueCount));
+                else waitTime = 0;
+                System.Threading.Thread.Sleep(waitTime);
             }
         }
         /// <summary>
@@ -426,8 +426,7 @@ namespace GatewayCommon
             if (!String.IsNullOrEmpty(command) && this.IsAlive)
             {
                 SendingCommand newcommand = new SendingCommand();
-                newcommand.command = command;
-                newcommand.command = newcommand.command + endChar;
+                newcommand.command = command + endChar;
                 newcommand.sendingDate = DateTime.Now;
                 lock (queueSending) queueSending.Enqueue(newcommand);
                 if (this.CommandSend != null)
@@ -457,8 +456,7 @@ namespace GatewayCommon
             if (!String.IsNullOrEmpty(command) && this.IsAlive)
             {
                 SendingCommand newcommand = new SendingCommand();
-                newcommand.command = command;
-                newcommand.command = newcommand.command + endChar;
+                newcommand.command = command + endChar;
                 newcommand.sendingDate = DateTime.Now;
                 lock (queueSending) queueSending.Enqueue(newcommand);
                 if (this.CommandSend != null)
@@ -551,7 +549,7 @@ namespace GatewayCommon
             // method returns true once every part has been handed to the modem.
             if (approve)
             {
-                double i = 0;
+                int i = 0;
                 do
                 {
                     // The text is sent in 160-character parts, one AT+CMGS per part: a
@@ -565,33 +563,33 @@ namespace GatewayCommon
                         do { } while (!this.IsAnswerReceived(">"));
                         // The part is terminated by a newline and Ctrl+Z (character 26), which
                         // tells the modem to send the message text typed after the prompt.
-                        if (!this.SendCommand(smsMessage.Substring(int.Parse(i.ToString()) * 160, 160), "\n" + ((char)26).ToString(), new string[1] { "OK" })) return false;
+                        if (!this.SendCommand(smsMessage.Substring(i * 160, 160), "\n" + ((char)26).ToString(), new string[1] { "OK" })) return false;
                     }
                     else
                     {
                         this.SendCommand("AT+CMGS=\"" + phoneNumber + "\"", string.Empty);
                         do { } while (!this.IsAnswerReceived(">"));
-                        if (!this.SendCommand(smsMessage.Substring(int.Parse(i.ToString()) * 160, smsMessage.Length - int.Parse(i.ToString()) * 160), "\n" + ((char)26).ToString(), new string[1] { "OK" })) return false;
+                        if (!this.SendCommand(smsMessage.Substring(i * 160, smsMessage.Length - i * 160), "\n" + ((char)26).ToString(), new string[1] { "OK" })) return false;
                     }
                     i++;
                 } while (i < Convert.ToDouble(smsMessage.Length) / 160);
             }
             else
                 {
-                    double i = 0;
+                    int i = 0;
                     do
                         {
                             if ((i + 1) * 160 < smsMessage.Length)
                             {
                                 this.SendCommand("AT+CMGS=\"" + phoneNumber + "\"", string.Empty);
                                 do { } while (!this.IsAnswerReceived(">"));
-                                this.SendCommand(smsMessage.Substring(int.Parse(i.ToString()) * 160, 160), "\n" + ((char)26).ToString());
+                                this.SendCommand(smsMessage.Substring(i * 160, 160), "\n" + ((char)26).ToString());
                             }
                             else
                             {
                                 this.SendCommand("AT+CMGS=\"" + phoneNumber + "\"", string.Empty);
                                 do { } while (!this.IsAnswerReceived(">"));
-                                this.SendCommand(smsMessage.Substring(int.Parse(i.ToString()) * 160, smsMessage.Length - int.Parse(i.ToString()) * 160), "\n" + ((char)26).ToString());
+                                this.SendCommand(smsMessage.Substring(i * 160, smsMessage.Length - i * 160), "\n" + ((char)26).ToString());
                             }
                             i++;
                         } while (i < Convert.ToDouble(smsMessage.Length) / 160);
@@ -685,7 +683,7 @@ namespace GatewayCommon
             value = value.Trim(new char[1] { ' ' });
             // The first CSQ value is converted as -113 + 2 * value, so 20 gives -73 dBm; an empty
             // or malformed reply makes int.Parse throw.
-            return startPos + int.Parse(value.Split(new char[1] { ',' })[0]) * 2; ;
+            return startPos + int.Parse(value.Split(new char[1] { ',' })[0]) * 2;
         }
         /// <summary>
         /// Metoda pro zjištění stavu baterie.
@@ -709,10 +707,10 @@ namespace GatewayCommon
             this.SendCommand("AT+CBC");
             string value = this.GetParameter("AT+CBC", new string[1] { "OK" }).Replace("+CBC:", " ");
             value = value.Trim(new char[1] { ' ' });
-            string az = value.Split(new char[1] { ',' })[0];
+            string powerState = value.Split(new char[1] { ',' })[0];
             // The first +CBC field equal to "1" is read as external power; any other value, or no
             // reply, returns false.
-            if (az.Trim(new char[1] { ' ' }) == "1")
+            if (powerState.Trim(new char[1] { ' ' }) == "1")
                 return true;
             else
                 return false;
@@ -853,9 +851,7 @@ namespace GatewayCommon
                                         return CallAnswerEnum.NO_DIALTONE;
                                 }
                             }
-                            {
-                                queueReceive.Enqueue(tempCommand);
-                            }
+                            queueReceive.Enqueue(tempCommand);
                         }
                     }
                 tryFind--;
