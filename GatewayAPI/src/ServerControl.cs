@@ -20,7 +20,7 @@ namespace GatewayAPI
         private static Dictionary<Guid, IServerCallbacks> callbacks = new Dictionary<Guid, IServerCallbacks>();
         private bool isAlive = false;
         private int onlineClients = 0;
-        private GatewayControl cc;
+        private GatewayControl gatewayControl;
         public string pin = "4511";
 
         /// <summary>
@@ -128,12 +128,12 @@ namespace GatewayAPI
         /// <returns></returns>
         public void Open()
         {
-            cc = new GatewayControl(gatewaySerialPort);
-            cc.IncommingMessage += new GatewayControl.IncommingMessageHandler(cc_IncommingMessage);
-            cc.IncommingCall += new GatewayControl.IncommingCallHandler(cc_IncommingCall);
+            gatewayControl = new GatewayControl(gatewaySerialPort);
+            gatewayControl.IncommingMessage += new GatewayControl.IncommingMessageHandler(gatewayControl_IncommingMessage);
+            gatewayControl.IncommingCall += new GatewayControl.IncommingCallHandler(gatewayControl_IncommingCall);
             // The gateway asks for the pin through this event, so the pin must be set before Open
             // runs. The two-argument constructor assigns it first for this reason.
-            cc.SetPin += new GatewayControl.PinRequestHandler(cc_SetPin);
+            gatewayControl.SetPin += new GatewayControl.PinRequestHandler(gatewayControl_SetPin);
             // isAlive goes true as soon as the handlers are wired, and StatusChange reports it
             // right away.
             isAlive = true;
@@ -150,9 +150,9 @@ namespace GatewayAPI
             if (StatusChange != null)
                 StatusChange(isAlive);
             // The device is disposed only while it reports alive, so closing twice does not dispose
-            // it again; cc is null when the GatewayControl constructor threw.
-            if (cc != null && cc.IsAlive)
-                cc.Dispose();
+            // it again; gatewayControl is null when the GatewayControl constructor threw.
+            if (gatewayControl != null && gatewayControl.IsAlive)
+                gatewayControl.Dispose();
         }
 
         /// <summary>
@@ -212,8 +212,8 @@ namespace GatewayAPI
         /// <returns></returns>
         public bool Test()
         {
-            if (this.cc.IsAlive)
-                if (this.cc.TestCommunication())
+            if (this.gatewayControl.IsAlive)
+                if (this.gatewayControl.TestCommunication())
                     return true;
             return false;
         }
@@ -229,8 +229,8 @@ namespace GatewayAPI
         /// <returns></returns>
         public string[] GetGatewayInformation()
         {
-            if (this.cc.IsAlive)
-                return this.cc.GetGatewayInformation();
+            if (this.gatewayControl.IsAlive)
+                return this.gatewayControl.GetGatewayInformation();
             return null;
         }
 
@@ -241,8 +241,8 @@ namespace GatewayAPI
         /// <returns></returns>
         public int GetSignalStatus()
         {
-            if (this.cc.IsAlive)
-                return this.cc.GetSignalStatus();
+            if (this.gatewayControl.IsAlive)
+                return this.gatewayControl.GetSignalStatus();
             return 0;
         }
 
@@ -258,8 +258,8 @@ namespace GatewayAPI
         /// <returns></returns>
         public bool SendSMS(string phoneNumber, string smsMessage, bool approve)
         {
-            if (this.cc.IsAlive)
-                if (this.cc.SendSMS(phoneNumber, smsMessage, approve))
+            if (this.gatewayControl.IsAlive)
+                if (this.gatewayControl.SendSMS(phoneNumber, smsMessage, approve))
                 {
                     // OutgoingMessage fires only after the device reports a successful send. It is
                     // stamped with the server's local time.
@@ -281,8 +281,8 @@ namespace GatewayAPI
         /// <returns></returns>
         public bool RingThePhone(string phoneNumber, bool approve)
         {
-            if (this.cc.IsAlive)
-                if (this.cc.RingThePhone(phoneNumber, approve))
+            if (this.gatewayControl.IsAlive)
+                if (this.gatewayControl.RingThePhone(phoneNumber, approve))
                 {
                     // OutgoingCall fires only after the device reports the dial succeeded.
                     if (OutgoingCall != null)
@@ -292,7 +292,7 @@ namespace GatewayAPI
             return false;
         }
 
-        void cc_IncommingCall(string phoneNumber, DateTime incommingDate)
+        void gatewayControl_IncommingCall(string phoneNumber, DateTime incommingDate)
         {
             if (IncommingCall != null)
                 IncommingCall(phoneNumber, incommingDate);
@@ -307,7 +307,7 @@ namespace GatewayAPI
             }
         }
 
-        void cc_IncommingMessage(string phoneNumber, string message, DateTime incommingDate)
+        void gatewayControl_IncommingMessage(string phoneNumber, string message, DateTime incommingDate)
         {
             if (IncommingMessage != null)
                 IncommingMessage(message, phoneNumber, incommingDate);
@@ -321,7 +321,7 @@ namespace GatewayAPI
             }
         }
 
-        string cc_SetPin()
+        string gatewayControl_SetPin()
         {
             return pin;
         }
